@@ -110,7 +110,7 @@ namespace IxroVex.BraneDor
 			return GetCurrentSession()?.TormeraServer ?? string.Empty;
 		}
 
-		internal static void SetCurrentSession(SessionData newSession)
+		public static void SetCurrentSession(SessionData newSession)
 		{
 			using (new SessionInitLock())
 			{
