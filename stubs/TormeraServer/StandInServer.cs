@@ -17,7 +17,7 @@ namespace TormeraServer
     {
         // the same placeholders as TormeraViewsSignature
         const string AAI = "YOUR_APP_ID";
-        const string A10_UID = "00000000-0000-0000-0000-000000000000";
+        const string AID_UID = "00000000-0000-0000-0000-000000000000";
         const string ASK = "00000000000000000000000000000000";
 
         readonly HttpListener listener = new HttpListener();
@@ -80,7 +80,7 @@ namespace TormeraServer
         {
             string stringToSign = request.RawUrl + request.Headers["X-AID-Timestamp"] + request.Headers["X-AID-UID"];
             byte[] signature = HMACSHA512.HashData(Convert.FromHexString(ASK), Encoding.UTF8.GetBytes(stringToSign));
-            return request.Headers["X-AID-UID"] == A10_UID
+            return request.Headers["X-AID-UID"] == AID_UID
                 && request.Headers["Authorization"] == "AAI512 " + AAI + ":" + Convert.ToBase64String(signature);
         }
 

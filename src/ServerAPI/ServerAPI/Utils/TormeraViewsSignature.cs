@@ -8,7 +8,7 @@ namespace IxroVex.Utils
     public class TormeraViewsSignature
     {
         const string AAI = "YOUR_APP_ID";
-        const string A10_UID = "00000000-0000-0000-0000-000000000000";
+        const string AID_UID = "00000000-0000-0000-0000-000000000000";
         const string ASK = "00000000000000000000000000000000";
 
         readonly string URI_to_sign;
@@ -23,18 +23,18 @@ namespace IxroVex.Utils
 
         string GetStringToSign()
         {
-            return URI_to_sign + UnixTimestamp + A10_UID;
+            return URI_to_sign + UnixTimestamp + AID_UID;
         }
 
         string GetSignature()
         {
             var encoding = new UTF8Encoding();
-            byte[] keyUid = HexUtils.unhexlify(ASK);
+            byte[] key = HexUtils.unhexlify(ASK);
 
             byte[] messageBytes = encoding.GetBytes(GetStringToSign());
-            using (HMACSHA512 hmacsha256 = new HMACSHA512(keyUid))
+            using (HMACSHA512 hmacsha512 = new HMACSHA512(key))
             {
-                byte[] hashmessage = hmacsha256.ComputeHash(messageBytes);
+                byte[] hashmessage = hmacsha512.ComputeHash(messageBytes);
 
                 return Convert.ToBase64String(hashmessage);
             }
@@ -47,7 +47,7 @@ namespace IxroVex.Utils
 
         public WebHeaderCollection GetAuthentificationHeader()
         {
-            return new WebHeaderCollection { { "X-AID-Timestamp", UnixTimestamp }, { "X-AID-UID", A10_UID },
+            return new WebHeaderCollection { { "X-AID-Timestamp", UnixTimestamp }, { "X-AID-UID", AID_UID },
                         { "Authorization", GetAuthorizationString() } };
         }
 
