@@ -449,7 +449,7 @@ namespace IxroVex.BraneDor
 																Error.ErrorNumber,
 																Error.Description);
 
-							MakeTormeraPinkIfNeeded();
+							RaiseApiErrorDetectedIfNeeded();
 							HandleError(requestUrl);
 						}
 					}
@@ -610,7 +610,7 @@ namespace IxroVex.BraneDor
 														Error.ErrorNumber,
 														Error.Description);
 
-					MakeTormeraPinkIfNeeded();
+					RaiseApiErrorDetectedIfNeeded();
 					HandleError(requestUrl);
 				}
 			}
@@ -620,7 +620,7 @@ namespace IxroVex.BraneDor
 
 		public static event Action OnApiErrorDetected;
 
-		private void MakeTormeraPinkIfNeeded()
+		private void RaiseApiErrorDetectedIfNeeded()
 		{
 			if (Error != null)
 			{
