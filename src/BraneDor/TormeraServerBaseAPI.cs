@@ -37,7 +37,7 @@ namespace IxroVex.BraneDor
 		public static bool SIMULATE_REDISCOVERY_FROM_SERVER = false;
 
 		protected static IRSLogger logger = RSLogManager.GetLogger(typeof(TormeraServerBaseAPI).Name);
-		private static IRSLogger profileLogger = RSLogManager.GetLogger($"Profile");
+		private static IRSLogger profileLogger = RSLogManager.GetLogger("Profile");
 
 		public class RequestData
 		{
@@ -402,8 +402,7 @@ namespace IxroVex.BraneDor
 										{
 											logger.Info("ServerRequest# " + requestUrl.AbsoluteUri + " write");
 
-											string json = requestData.Text4POST;
-											sw2.Write(json);
+											sw2.Write(requestData.Text4POST);
 											postLength = requestData.Text4POST.Length;
 										}
 									}
@@ -431,8 +430,7 @@ namespace IxroVex.BraneDor
 								}
 							}
 
-							var profileTime = (int)sw.ElapsedMilliseconds;
-							TormeraServerBaseAPI.profileLogger.InfoFormat(string.Format("BraneDor.Request      completed:\t{0,5}\t{1}", profileTime, requestUrl));
+							TormeraServerBaseAPI.profileLogger.InfoFormat("BraneDor.Request      completed:\t{0,5}\t{1}", sw.ElapsedMilliseconds, requestUrl);
 						}
 						catch (Exception ex)
 						{
@@ -592,8 +590,7 @@ namespace IxroVex.BraneDor
 						}
 					}
 
-					var profileTime = (int)sw.ElapsedMilliseconds;
-					TormeraServerBaseAPI.profileLogger.InfoFormat(string.Format("BraneDor.RequestAsync completed:\t{0,5}\t{1}", profileTime, requestUrl));
+					TormeraServerBaseAPI.profileLogger.InfoFormat("BraneDor.RequestAsync completed:\t{0,5}\t{1}", sw.ElapsedMilliseconds, requestUrl);
 				}
 				catch (Exception ex)
 				{
